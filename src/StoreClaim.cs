@@ -1,0 +1,3 @@
+namespace ZenreLio.Launcher;
+
+public sealed record StoreClaim(string ItemId, StoreWallet Wallet);
