@@ -1,21 +1,5 @@
 namespace ZenreLio.Launcher;
 
-public enum AccountAccess
-{
-    Unknown,
-    Allowed,
-    Pending,
-    Denied,
-}
-
-public enum PlayBlock
-{
-    None,
-    Pending,
-    Denied,
-    Updating,
-}
-
 public sealed record AccountUser(string Username, string Role, AccountAccess Access)
 {
     /// <summary>

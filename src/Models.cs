@@ -67,22 +67,6 @@ public enum SetupMode
     Uninstall
 }
 
-public enum SoundCue
-{
-    Hover,
-    Click,
-    Back,
-    Tick,
-    Open,
-    Close,
-    Purchase,
-    Launch,
-    Info,
-    Success,
-    Warning,
-    Error
-}
-
 /// <summary>
 /// Matches SetupMode with an added Normal for an ordinary start.
 /// </summary>
