@@ -67,6 +67,21 @@ public static partial class InstallFolder
         return Path.GetFullPath(path).StartsWith(parent, StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>Why the game cannot live in <paramref name="target"/>, or null when it can.</summary>
+    private static string? Problem(string target, InstallPaths paths, string? current)
+    {
+        if (!LauncherSettings.IsUsableDirectory(target))
+            return "Choose a folder on this PC with a shorter path.";
+        // The game's executable is named like the launcher's, so the two never share a folder.
+        if (Installation.SamePath(target, paths.Root) || Installation.SamePath(target, paths.DataDirectory) || IsInside(target, paths.DataDirectory))
+            return "That folder belongs to the launcher. Choose another one.";
+        if (current is not null && IsInside(target, current))
+            return "Choose a folder outside the current game folder.";
+        if (NeedsAdministrator(target))
+            return "That folder needs administrator rights. Choose one in your user folder or on another drive.";
+        return CanWrite(target) ? null : "ZenreLio cannot write to that folder. Choose another one.";
+    }
+
     /// <summary>A folder that exists and holds anything. One that cannot be read counts as non-empty.</summary>
     private static bool HasEntries(string folder)
     {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace ZenreLio.Launcher;
 
@@ -45,6 +46,26 @@ public static class PrivateMaps
     /// to "proving".
     /// </summary>
     public static string Normalize(string map) => map == Lands ? Lands : Proving;
+}
+
+public static partial class PrivateCodes
+{
+    /// <summary>
+    /// A join code is six letters or digits. Spaces and dashes are dropped and case is ignored, so
+    /// " ab-12 cd" becomes "AB12CD"; anything else is null.
+    /// </summary>
+    public static string? Normalize(string? text)
+    {
+        var code = new string((text ?? "").Trim().Where(character => character is not (' ' or '-')).ToArray());
+        return Code().IsMatch(code) ? code.ToUpperInvariant() : null;
+    }
+
+    /// <summary>A server id is 32 lower-case hex digits, as the private audience carries it.</summary>
+    [GeneratedRegex("^[0-9a-f]{32}$")]
+    public static partial Regex ServerId();
+
+    [GeneratedRegex("^[0-9A-Za-z]{6}$")]
+    private static partial Regex Code();
 }
 
 public sealed class PrivateServerException : LauncherException

@@ -20,7 +20,7 @@ public partial class SetupWindow : Window
     /// Setting this variable to one of PreviewStates shows that state without installing, removing
     /// or playing sound.
     /// </summary>
-    const string PreviewVariable = "BRATETIA_PREVIEW";
+    const string PreviewVariable = "ZENRELIO_LAUNCHER_PREVIEW";
     static readonly string[] PreviewStates =
         ["setup", "installing", "installed", "migrate", "uninstall", "uninstalled", "failed"];
     /// <summary>

@@ -109,6 +109,18 @@ public sealed class WaveOutput(SoundMixer mixer)
     [DllImport("winmm.dll")]
     private static extern int waveOutClose(nint device);
 
+    /// <summary>Starts the writer for a new voice unless it runs already or a failed device is still waiting out its retry delay.</summary>
+    public void Wake()
+    {
+        lock (gate)
+        {
+            if (running || Environment.TickCount64 < retryAt)
+                return;
+            running = true;
+            new Thread(Run) { IsBackground = true, Name = "Launcher sound" }.Start();
+        }
+    }
+
     private void Run()
     {
         var device = nint.Zero;

@@ -110,10 +110,10 @@ public sealed class WebsiteApi : IDisposable
 			// still count toward the six taken, so fewer than six items can come back.
 			if (!Uri.TryCreate(ReadString(item, "url", 512), UriKind.Absolute, out var url) || url.Scheme != Uri.UriSchemeHttps || url.Host is not (Host or OldHost) || !DateOnly.TryParseExact(ReadString(item, "date", 10), "yyyy-MM-dd", out var day)) continue;
 			var path = url.AbsolutePath;
-			// "/zenrelio/" is 16 characters, so slicing from index 15 keeps its trailing
+			// "/zenrelio/" is 10 characters, so slicing from index 9 keeps its trailing
 			// slash as the new leading slash. For example, "/zenrelio/news/x" becomes
 			// "/news/x".
-			if (path.StartsWith("/zenrelio/", StringComparison.Ordinal)) path = path[15..];
+			if (path.StartsWith("/zenrelio/", StringComparison.Ordinal)) path = path[9..];
 			// Links to OldHost are rewritten to Host, so every news item opens on the current
 			// site. Scheme, query and fragment are kept.
 			url = new UriBuilder(url) { Host = Host, Path = path }.Uri;
