@@ -67,6 +67,69 @@ public sealed partial class GameMover(InstallPaths paths, LauncherSettings setti
             }
         });
 
+    /// <summary>Carries every file the source's marker lists, then points the settings at the target.</summary>
+    /// <exception cref="LauncherException">The move failed or was cancelled and has been undone.</exception>
+    private async Task RunAsync(Journal move, IProgress<double> progress, CancellationToken cancel)
+    {
+        if (GameInstaller.IsGameRunning(move.From))
+            throw new LauncherException("Close the game, then move it.");
+        GameManifest installed = GameInstaller.Installed(move.From)
+            ?? throw new LauncherException("There is no installed game to move.");
+        bool sameDrive = !copyAlways && string.Equals(Path.GetPathRoot(move.From), Path.GetPathRoot(move.To), StringComparison.OrdinalIgnoreCase);
+        // Every file is handed to a rollback, which undoes by what it finds on disk, so files an
+        // earlier run carried over are undone too.
+        var files = installed.Files.Select(file => (file, source: Path.Combine([move.From, .. file.Path.Split('/')]),
+            target: Path.Combine([move.To, .. file.Path.Split('/')]))).ToList();
+        try
+        {
+            if (!sameDrive)
+            {
+                // Only what is still in the source has to fit; a resumed copy overwrites its earlier part.
+                long needed = files.Where(item => File.Exists(item.source)).Sum(item => item.file.Size);
+                long free = new DriveInfo(Path.GetPathRoot(move.To)!).AvailableFreeSpace - SpaceMargin;
+                if (needed > free)
+                    throw new LauncherException("The new folder's drive needs " + Format.Bytes(needed) + " free. Make room, then try again.");
+            }
+
+            WriteJournal(move);
+            long done = 0, total = Math.Max(1, installed.TotalSize);
+            foreach (var (file, source, target) in files)
+            {
+                cancel.ThrowIfCancellationRequested();
+                if (File.Exists(source))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    if (sameDrive)
+                        File.Move(source, target, true);
+                    else if (!await CopyCheckedAsync(source, target, file, cancel))
+                        throw new LauncherException("A game file changed while it was copied. The game stays where it was.");
+                }
+                // A file an earlier run already carried over counts as moved.
+                else if (!File.Exists(target))
+                    throw new LauncherException("A game file is missing. Repair the game, then move it.");
+                done += file.Size;
+                progress.Report((double)done / total);
+            }
+
+            // The marker goes last, so the target only counts as an install once it is whole.
+            File.Copy(Path.Combine(move.From, GameInstaller.MarkerName), Path.Combine(move.To, GameInstaller.MarkerName), true);
+            settings.SetInstallDirectory(move.To);
+        }
+        catch (Exception error) when (error is LauncherException or IOException or UnauthorizedAccessException or OperationCanceledException)
+        {
+            RollBack(move, files, sameDrive);
+            throw error as LauncherException ?? new LauncherException(error is OperationCanceledException
+                ? "The move was cancelled. The game stays where it was."
+                : "The game could not be moved there. It stays where it was.");
+        }
+
+        // The settings already name the target, so from here on the move only finishes.
+        try { WriteJournal(move with { Switched = true }); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+        RemoveOld(move);
+        progress.Report(1);
+    }
+
     private void RemoveOld(Journal move)
     {
         try
@@ -153,7 +216,7 @@ public sealed partial class GameMover(InstallPaths paths, LauncherSettings setti
             File.Delete(path);
     }
 
-    private static void RemoveEmptyFolders(string root, string? folder)
+    internal static void RemoveEmptyFolders(string root, string? folder)
     {
         root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
         // Only empty folders below the root are removed.
