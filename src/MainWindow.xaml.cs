@@ -1,4 +1,10 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
 using ZenreLio.Launcher.Controls;
 
 namespace ZenreLio.Launcher;
@@ -12,6 +18,14 @@ public partial class MainWindow : Window
     readonly InstallPaths paths = InstallPaths.Current;
     readonly LauncherSettings settings;
     readonly WebsiteApi api = new();
+    readonly Version version = typeof(MainWindow).Assembly.GetName().Version ?? new Version(0, 0);
+    readonly DispatcherTimer statusTimer = new() { Interval = TimeSpan.FromSeconds(30) };
+    readonly DispatcherTimer countdownTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+
+    string? token;
+    AccountUser? user;
+    GameServerStatus? status;
+    bool playing;
 
     public MainWindow()
     {
@@ -23,17 +37,334 @@ public partial class MainWindow : Window
         // The caption names the scene behind the window and follows each crossfade.
         SceneText.Text = Backdrop.Caption;
         Backdrop.SceneChanged += caption => SceneText.Text = caption;
+        statusTimer.Tick += async (_, _) => await RefreshStatusAsync();
+        countdownTimer.Tick += (_, _) => ShowShard();
 
         LauncherSound.Configure(settings.SoundEnabled, settings.SoundVolume);
         UiSound.Install();
     }
 
-    void LoadedWindow(object sender, RoutedEventArgs args)
+    string GameExecutable => Path.Combine(settings.InstallDirectory, GameManifest.Executable);
+
+    async void LoadedWindow(object sender, RoutedEventArgs args)
     {
         Motion.Reveal(Stage, 120);
         LauncherSound.Warm();
         LauncherSound.Play(SoundCue.Open);
+
+        statusTimer.Start();
+        countdownTimer.Start();
+        _ = LoadNewsAsync();
+        _ = RefreshStatusAsync();
+        _ = CheckLauncherAsync();
+        await ResumeSessionAsync();
     }
+
+    // ---------- sign-in
+
+    async Task ResumeSessionAsync()
+    {
+        token = settings.ReadToken();
+        if (token is null)
+        {
+            ShowSignIn("");
+            return;
+        }
+        try
+        {
+            user = await api.GetAccountAsync(token);
+            ShowAccount();
+        }
+        catch (SessionExpiredException error)
+        {
+            SignedOut(error.Message);
+        }
+        catch (LauncherException error)
+        {
+            // The saved token stays: only the website is out of reach, and signing in tries again.
+            ShowSignIn(error.Message);
+        }
+    }
+
+    async void SignInClicked(object sender, RoutedEventArgs args)
+    {
+        SignInButton.IsEnabled = false;
+        SignInText.Text = "";
+        try
+        {
+            var session = await api.LoginAsync(UserBox.Text, PasswordBox.Password);
+            token = session.Token;
+            user = session.User;
+            PasswordBox.Clear();
+            // Without a saved token the player is signed in for this run and asked again next time.
+            try { settings.SaveToken(session.Token); }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or CryptographicException) { }
+            ShowAccount();
+        }
+        catch (LauncherException error)
+        {
+            SignInText.Text = error.Message;
+            Motion.Shake(SignInPanel);
+            LauncherSound.Play(SoundCue.Error);
+        }
+        finally
+        {
+            SignInButton.IsEnabled = true;
+        }
+    }
+
+    async void SignOutClicked(object sender, RoutedEventArgs args)
+    {
+        var message = "";
+        try
+        {
+            if (token is not null)
+                await api.LogoutAsync(token);
+        }
+        catch (LauncherException error)
+        {
+            message = error.Message;
+        }
+        SignedOut(message);
+    }
+
+    /// <summary>Forgets the session and returns to the sign-in form with the reason.</summary>
+    void SignedOut(string message)
+    {
+        token = null;
+        user = null;
+        try { settings.ClearToken(); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+        ShowSignIn(message);
+    }
+
+    void ShowSignIn(string message)
+    {
+        Show(SignInPanel, true);
+        Show(AccountPanel, false);
+        // Enter signs in only while the form is shown.
+        SignInButton.IsDefault = true;
+        SignInText.Text = message;
+    }
+
+    void ShowAccount()
+    {
+        Show(SignInPanel, false);
+        Show(AccountPanel, true);
+        SignInButton.IsDefault = false;
+        AccountText.Text = "Signed in as " + user!.Username;
+        PlayText.Text = "";
+    }
+
+    // ---------- news
+
+    async Task LoadNewsAsync()
+    {
+        try
+        {
+            var items = await api.GetNewsAsync();
+            NewsList.Children.Clear();
+            foreach (var item in items)
+                NewsList.Children.Add(NewsEntry(item));
+            NewsText.Text = items.Count == 0 ? "No news right now." : "";
+        }
+        catch (LauncherException error)
+        {
+            NewsText.Text = error.Message;
+        }
+    }
+
+    UIElement NewsEntry(NewsItem item)
+    {
+        var entry = new StackPanel();
+        entry.Children.Add(new TextBlock { Text = item.Tag.ToUpperInvariant() + " · " + item.Date.ToString("d MMMM yyyy"), FontSize = 11 });
+        entry.Children.Add(new TextBlock { Text = item.Title, FontSize = 15, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
+        entry.Children.Add(new TextBlock { Text = item.Summary, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 0) });
+        var button = new Button { Content = entry, Padding = new Thickness(10, 8, 10, 8), Margin = new Thickness(0, 0, 0, 8), HorizontalContentAlignment = HorizontalAlignment.Stretch };
+        button.Click += (_, _) => Open(item.Link);
+        return button;
+    }
+
+    /// <summary>Opens a website page in the browser.</summary>
+    static void Open(Uri link)
+    {
+        try { Process.Start(new ProcessStartInfo(link.AbsoluteUri) { UseShellExecute = true })?.Dispose(); }
+        catch (Exception error) when (error is Win32Exception or InvalidOperationException) { }
+    }
+
+    // ---------- server status
+
+    async Task RefreshStatusAsync()
+    {
+        try
+        {
+            status = await api.GetGameStatusAsync();
+        }
+        catch (LauncherException error)
+        {
+            PlayersText.Text = error.Message;
+            return;
+        }
+        PlayersText.Text = Format.Players(status.PlayersOnline);
+        // A refresh keeps the shard the player chose while it is still listed.
+        var chosen = SelectedShard()?.Id ?? (status.Emptiest() ?? status.Main)?.Id;
+        ShardBox.Items.Clear();
+        foreach (var region in status.Regions)
+        {
+            var mark = region.IsFull ? " (full)" : region.State != RegionState.Online ? " (" + region.State.ToString().ToLowerInvariant() + ")" : "";
+            ShardBox.Items.Add(new ComboBoxItem { Content = region.DisplayName + mark, Tag = region });
+        }
+        ShardBox.SelectedIndex = status.Regions.ToList().FindIndex(region => region.Id == chosen);
+        ShowShard();
+    }
+
+    ServerRegion? SelectedShard() => (ShardBox.SelectedItem as ComboBoxItem)?.Tag as ServerRegion;
+
+    void ShardChanged(object sender, SelectionChangedEventArgs args) => ShowShard();
+
+    void ShowShard()
+    {
+        var shard = SelectedShard();
+        ShardMessageText.Text = shard?.Message ?? "";
+        CountdownText.Text = shard?.ShutdownAt is { } at ? "Shutting down in " + Format.Countdown(at - DateTimeOffset.UtcNow) : "";
+    }
+
+    // ---------- play
+
+    async void PlayClicked(object sender, RoutedEventArgs args)
+    {
+        if (user is null || playing)
+            return;
+        var shard = SelectedShard();
+        var block = AccessRules.CheckPlay(user.Access, shard?.State);
+        if (block != PlayBlock.None)
+        {
+            PlayText.Text = block switch
+            {
+                PlayBlock.Pending => "Your account is waiting for approval.",
+                PlayBlock.Denied => "This account cannot enter the Lands.",
+                _ => "This shard is updating. Choose another one or wait a moment.",
+            };
+            LauncherSound.Play(SoundCue.Warning);
+            return;
+        }
+        await PlayAsync(async session => GameStarter.Start(GameExecutable, await api.GetGameTicketAsync(session), status?.Pick(shard?.Id)?.Endpoint));
+    }
+
+    /// <summary>Starts the game and follows it through every exit that asks for another run.</summary>
+    async Task PlayAsync(Func<string, Task<Process>> start)
+    {
+        if (token is null)
+            return;
+        playing = true;
+        PlayButton.IsEnabled = false;
+        PlayText.Text = "";
+        try
+        {
+            var game = await start(token);
+            while (true)
+            {
+                LauncherSound.Play(SoundCue.Launch);
+                PlayText.Text = "ZenreLio is running.";
+                int exitCode;
+                using (game)
+                {
+                    await game.WaitForExitAsync();
+                    exitCode = game.ExitCode;
+                }
+                PlayText.Text = "";
+                switch (GameExit.Classify(exitCode))
+                {
+                    case GameExitKind.Updated:
+                        PlayText.Text = "ZenreLio has an update. It has to be installed before the next game.";
+                        return;
+                    case GameExitKind.Maintenance:
+                        await RefreshStatusAsync();
+                        PlayText.Text = "The shard closed for maintenance. Choose another one or wait a moment.";
+                        return;
+                    case GameExitKind.PrivateJoin:
+                        var privateCode = PrivateHandoff.Take();
+                        if (privateCode is null)
+                        {
+                            PlayText.Text = "The private server code has expired. Join again from the game.";
+                            return;
+                        }
+                        var join = await api.JoinPrivateServerAsync(token, privateCode);
+                        game = GameStarter.Start(GameExecutable, join.Ticket, join.Endpoint, join.Audience, join.Map);
+                        break;
+                    case GameExitKind.ServerSwap:
+                        var picked = ServerSwapHandoff.Take();
+                        await RefreshStatusAsync();
+                        game = GameStarter.Start(GameExecutable, await api.GetGameTicketAsync(token), status?.Pick(picked)?.Endpoint);
+                        break;
+                    default:
+                        return;
+                }
+            }
+        }
+        catch (SessionExpiredException error)
+        {
+            SignedOut(error.Message);
+        }
+        catch (LauncherException error)
+        {
+            PlayText.Text = error.Message;
+            LauncherSound.Play(SoundCue.Error);
+        }
+        catch (Win32Exception)
+        {
+            PlayText.Text = "Windows could not start ZenreLio.exe.";
+            LauncherSound.Play(SoundCue.Error);
+        }
+        finally
+        {
+            playing = false;
+            PlayButton.IsEnabled = true;
+        }
+    }
+
+    // ---------- launcher self-update
+
+    async Task CheckLauncherAsync()
+    {
+        // Only a copy that may replace itself looks for a newer one.
+        if (LauncherUpdater.SelfPath is null)
+            return;
+        try
+        {
+            var release = await api.GetLauncherReleaseAsync();
+            using var updater = new LauncherUpdater();
+            if (release is null || !await updater.DownloadAsync(release, version))
+                return;
+            UpdateText.Text = "ZenreLio " + release.Version.ToString(3) + " is ready. Restart to use it.";
+            Show(UpdateNotice, true);
+            LauncherSound.Play(SoundCue.Info);
+        }
+        catch (LauncherException)
+        {
+            // The next start looks again.
+        }
+    }
+
+    void RestartClicked(object sender, RoutedEventArgs args)
+    {
+        // The new start swaps the downloaded copy in before any window opens.
+        var self = LauncherUpdater.SelfPath;
+        try
+        {
+            if (self is not null)
+                Process.Start(new ProcessStartInfo(self) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(self)! })?.Dispose();
+        }
+        catch (Exception error) when (error is Win32Exception or InvalidOperationException)
+        {
+            UpdateText.Text = "ZenreLio could not restart. Close it and open it again.";
+            return;
+        }
+        Application.Current.Shutdown();
+    }
+
+    static void Show(UIElement element, bool visible) =>
+        element.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
 
     void MinimizeClicked(object sender, RoutedEventArgs args) => WindowState = WindowState.Minimized;
     void CloseClicked(object sender, RoutedEventArgs args) => Close();
