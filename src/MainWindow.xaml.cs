@@ -18,6 +18,7 @@ public partial class MainWindow : Window
     readonly InstallPaths paths = InstallPaths.Current;
     readonly LauncherSettings settings;
     readonly WebsiteApi api = new();
+    readonly GameInstaller installer = new();
     readonly Version version = typeof(MainWindow).Assembly.GetName().Version ?? new Version(0, 0);
     readonly DispatcherTimer statusTimer = new() { Interval = TimeSpan.FromSeconds(30) };
     readonly DispatcherTimer countdownTimer = new() { Interval = TimeSpan.FromSeconds(1) };
@@ -26,13 +27,22 @@ public partial class MainWindow : Window
     AccountUser? user;
     GameServerStatus? status;
     bool playing;
+    // The current build as the download server last described it; null when it could not be asked.
+    GameManifest? release;
+    CancellationTokenSource? installing;
+    (GameManifest Manifest, bool Repair)? paused;
 
     public MainWindow()
     {
         InitializeComponent();
         settings = new LauncherSettings(paths.DataDirectory);
         Loaded += LoadedWindow;
-        Closed += (_, _) => api.Dispose();
+        Closed += (_, _) =>
+        {
+            // A close pauses an install; the next start resumes it.
+            installing?.Cancel();
+            api.Dispose();
+        };
 
         // The caption names the scene behind the window and follows each crossfade.
         SceneText.Text = Backdrop.Caption;
@@ -57,6 +67,7 @@ public partial class MainWindow : Window
         _ = LoadNewsAsync();
         _ = RefreshStatusAsync();
         _ = CheckLauncherAsync();
+        _ = CheckGameAsync();
         await ResumeSessionAsync();
     }
 
@@ -233,8 +244,15 @@ public partial class MainWindow : Window
 
     async void PlayClicked(object sender, RoutedEventArgs args)
     {
-        if (user is null || playing)
+        if (user is null || playing || installing is not null)
             return;
+        var installed = GameInstaller.Installed(settings.InstallDirectory);
+        if (installed is null || release is not null && release.Version != installed.Version)
+        {
+            if ((release ?? await ReleaseAsync()) is { } manifest)
+                await InstallAsync(manifest, false);
+            return;
+        }
         var shard = SelectedShard();
         var block = AccessRules.CheckPlay(user.Access, shard?.State);
         if (block != PlayBlock.None)
@@ -252,7 +270,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Starts the game and follows it through every exit that asks for another run.</summary>
-    async Task PlayAsync(Func<string, Task<Process>> start)
+    async Task PlayAsync(Func<string, Task<Process?>> start)
     {
         if (token is null)
             return;
@@ -262,7 +280,7 @@ public partial class MainWindow : Window
         try
         {
             var game = await start(token);
-            while (true)
+            while (game is not null)
             {
                 LauncherSound.Play(SoundCue.Launch);
                 PlayText.Text = "ZenreLio is running.";
@@ -277,6 +295,7 @@ public partial class MainWindow : Window
                 {
                     case GameExitKind.Updated:
                         PlayText.Text = "ZenreLio has an update. It has to be installed before the next game.";
+                        await CheckGameAsync();
                         return;
                     case GameExitKind.Maintenance:
                         await RefreshStatusAsync();
@@ -289,8 +308,7 @@ public partial class MainWindow : Window
                             PlayText.Text = "The private server code has expired. Join again from the game.";
                             return;
                         }
-                        var join = await api.JoinPrivateServerAsync(token, privateCode);
-                        game = GameStarter.Start(GameExecutable, join.Ticket, join.Endpoint, join.Audience, join.Map);
+                        game = await JoinAsync(token, privateCode);
                         break;
                     case GameExitKind.ServerSwap:
                         var picked = ServerSwapHandoff.Take();
@@ -321,6 +339,111 @@ public partial class MainWindow : Window
             playing = false;
             PlayButton.IsEnabled = true;
         }
+    }
+
+    /// <summary>Joins a private server, installing its build first when the game is another version.</summary>
+    async Task<Process?> JoinAsync(string session, string code)
+    {
+        var join = await api.JoinPrivateServerAsync(session, code);
+        if (GameInstaller.Installed(settings.InstallDirectory)?.Version != join.Version)
+        {
+            if (!await InstallAsync(await installer.GetManifestAsync(join.Build), false))
+                return null;
+            // The install outlasts the join's ticket, so the join is asked for again.
+            join = await api.JoinPrivateServerAsync(session, code);
+        }
+        return GameStarter.Start(GameExecutable, join.Ticket, join.Endpoint, join.Audience, join.Map);
+    }
+
+    // ---------- the game on disk
+
+    /// <summary>Asks for the current build and sets the play button to install, update or play; an update may start by itself.</summary>
+    async Task CheckGameAsync()
+    {
+        await ReleaseAsync();
+        ShowGame();
+        if (settings.AutoUpdate && release is not null && installing is null && paused is null && !playing
+            && GameInstaller.Installed(settings.InstallDirectory) is { } installed && installed.Version != release.Version)
+            await InstallAsync(release, false);
+    }
+
+    async Task<GameManifest?> ReleaseAsync()
+    {
+        try
+        {
+            return release = await installer.GetManifestAsync(GameInstaller.CurrentBuild);
+        }
+        catch (LauncherException error)
+        {
+            PlayText.Text = error.Message;
+            return null;
+        }
+    }
+
+    void ShowGame()
+    {
+        var installed = GameInstaller.Installed(settings.InstallDirectory);
+        var update = installed is not null && release is not null && installed.Version != release.Version;
+        PlayButton.Content = installed is null ? "INSTALL" : update ? "UPDATE" : "PLAY";
+        if (update)
+            PlayText.Text = InstallText.Available(release!.Version);
+    }
+
+    /// <summary>Installs, updates or repairs the game with progress; false when it paused or failed.</summary>
+    async Task<bool> InstallAsync(GameManifest manifest, bool repair)
+    {
+        var kind = InstallText.Kind(repair, GameInstaller.HasInstall(settings.InstallDirectory));
+        using var cancel = installing = new CancellationTokenSource();
+        paused = null;
+        PlayButton.IsEnabled = false;
+        Show(InstallPanel, true);
+        Show(PauseButton, true);
+        PauseButton.Content = "PAUSE";
+        InstallBar.Value = 0;
+        (InstallTitleText.Text, InstallDetailText.Text) = InstallText.Starting(kind, manifest.Version);
+        var progress = new Progress<InstallProgress>(step =>
+        {
+            (InstallTitleText.Text, InstallDetailText.Text) = InstallText.Progress(kind, manifest.Version, step);
+            InstallBar.Value = step.Total > 0 ? (double)step.Done / step.Total : 0;
+        });
+        try
+        {
+            await installer.InstallAsync(settings.InstallDirectory, manifest, repair, progress, cancel.Token);
+            (InstallTitleText.Text, InstallDetailText.Text) = (InstallText.Finished(kind, manifest.Version), "");
+            InstallBar.Value = 1;
+            Show(PauseButton, false);
+            LauncherSound.Play(SoundCue.Success);
+            return true;
+        }
+        catch (OperationCanceledException)
+        {
+            // What is staged and checked stays; RESUME goes on from it.
+            paused = (manifest, repair);
+            (InstallTitleText.Text, InstallDetailText.Text) = InstallText.Paused(kind);
+            PauseButton.Content = "RESUME";
+            return false;
+        }
+        catch (LauncherException error)
+        {
+            (InstallTitleText.Text, InstallDetailText.Text) = (error.Message, "");
+            Show(PauseButton, false);
+            LauncherSound.Play(SoundCue.Error);
+            return false;
+        }
+        finally
+        {
+            installing = null;
+            PlayButton.IsEnabled = true;
+            ShowGame();
+        }
+    }
+
+    async void PauseClicked(object sender, RoutedEventArgs args)
+    {
+        if (installing is not null)
+            installing.Cancel();
+        else if (paused is { } resume)
+            await InstallAsync(resume.Manifest, resume.Repair);
     }
 
     // ---------- launcher self-update
