@@ -27,6 +27,8 @@ public partial class MainWindow : Window
     AccountUser? user;
     GameServerStatus? status;
     bool playing;
+    // A move of the game folder, or the recovery of one, is running.
+    bool moving;
     // The current build as the download server last described it; null when it could not be asked.
     GameManifest? release;
     CancellationTokenSource? installing;
@@ -49,6 +51,7 @@ public partial class MainWindow : Window
         Backdrop.SceneChanged += caption => SceneText.Text = caption;
         statusTimer.Tick += async (_, _) => await RefreshStatusAsync();
         countdownTimer.Tick += (_, _) => ShowShard();
+        UiSound.Watch(SettingsOverlay);
 
         LauncherSound.Configure(settings.SoundEnabled, settings.SoundVolume);
         UiSound.Install();
@@ -67,8 +70,10 @@ public partial class MainWindow : Window
         _ = LoadNewsAsync();
         _ = RefreshStatusAsync();
         _ = CheckLauncherAsync();
-        _ = CheckGameAsync();
-        await ResumeSessionAsync();
+        _ = ResumeSessionAsync();
+        // An unfinished move decides where the game is, so it ends before anything looks there.
+        await FinishMoveAsync();
+        await CheckGameAsync();
     }
 
     // ---------- sign-in
@@ -244,7 +249,7 @@ public partial class MainWindow : Window
 
     async void PlayClicked(object sender, RoutedEventArgs args)
     {
-        if (user is null || playing || installing is not null)
+        if (user is null || playing || moving || installing is not null)
             return;
         var installed = GameInstaller.Installed(settings.InstallDirectory);
         if (installed is null || release is not null && release.Version != installed.Version)
@@ -442,8 +447,131 @@ public partial class MainWindow : Window
     {
         if (installing is not null)
             installing.Cancel();
-        else if (paused is { } resume)
+        else if (paused is { } resume && !moving)
             await InstallAsync(resume.Manifest, resume.Repair);
+    }
+
+    // ---------- settings
+
+    void SettingsClicked(object sender, RoutedEventArgs args)
+    {
+        // The controls take the saved values before the overlay shows, so nothing is saved back yet.
+        SoundBox.IsChecked = settings.SoundEnabled;
+        VolumeSlider.Value = settings.SoundVolume;
+        AutoUpdateBox.IsChecked = settings.AutoUpdate;
+        FolderText.Text = settings.InstallDirectory;
+        SettingsText.Text = "";
+        Show(SettingsOverlay, true);
+    }
+
+    void CloseOverlayClicked(object sender, RoutedEventArgs args) => Show(SettingsOverlay, false);
+
+    void VolumeChanged(object sender, RoutedPropertyChangedEventArgs<double> args) => SoundChanged(sender, args);
+
+    void SoundChanged(object sender, RoutedEventArgs args)
+    {
+        if (SettingsOverlay.Visibility != Visibility.Visible)
+            return;
+        var enabled = SoundBox.IsChecked == true;
+        var volume = (int)Math.Round(VolumeSlider.Value);
+        LauncherSound.Configure(enabled, volume);
+        Save(() => settings.SetSound(enabled, volume));
+    }
+
+    void AutoUpdateChanged(object sender, RoutedEventArgs args) => Save(() => settings.SetAutoUpdate(AutoUpdateBox.IsChecked == true));
+
+    void Save(Action change)
+    {
+        try { change(); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            SettingsText.Text = "Could not save the settings.";
+        }
+    }
+
+    async void MoveClicked(object sender, RoutedEventArgs args)
+    {
+        if (moving || playing || installing is not null)
+        {
+            SettingsText.Text = "Close the game and pause the download, then move it.";
+            return;
+        }
+        var current = settings.InstallDirectory;
+        var picker = new Microsoft.Win32.OpenFolderDialog
+        {
+            Title = "Choose where the game lives",
+            InitialDirectory = Directory.Exists(current) ? current : null,
+        };
+        if (picker.ShowDialog(this) != true)
+            return;
+        var (folder, problem) = InstallFolder.Resolve(picker.FolderName, paths, current);
+        if (folder is null || Installation.SamePath(folder, current))
+        {
+            SettingsText.Text = problem ?? "";
+            return;
+        }
+        if (!GameInstaller.HasInstall(current))
+        {
+            // Nothing to carry: the next install goes to the new folder.
+            Save(() => settings.SetInstallDirectory(folder));
+            FolderText.Text = settings.InstallDirectory;
+            ShowGame();
+            return;
+        }
+
+        moving = true;
+        MoveButton.IsEnabled = RepairButton.IsEnabled = false;
+        Show(MoveBar, true);
+        SettingsText.Text = "Moving the game...";
+        try
+        {
+            await new GameMover(paths, settings).MoveAsync(folder, new Progress<double>(value => MoveBar.Value = value));
+            SettingsText.Text = "The game is now in " + folder + ".";
+            LauncherSound.Play(SoundCue.Success);
+        }
+        catch (LauncherException error)
+        {
+            SettingsText.Text = error.Message;
+            LauncherSound.Play(SoundCue.Error);
+        }
+        finally
+        {
+            moving = false;
+            MoveButton.IsEnabled = RepairButton.IsEnabled = true;
+            Show(MoveBar, false);
+            FolderText.Text = settings.InstallDirectory;
+            ShowGame();
+        }
+    }
+
+    async void RepairClicked(object sender, RoutedEventArgs args)
+    {
+        if (moving || playing || installing is not null)
+            return;
+        if (!GameInstaller.HasInstall(settings.InstallDirectory))
+        {
+            SettingsText.Text = "The game is not installed yet.";
+            return;
+        }
+        // The repair shows its progress in the main window.
+        Show(SettingsOverlay, false);
+        if ((release ?? await ReleaseAsync()) is { } manifest)
+            await InstallAsync(manifest, true);
+    }
+
+    /// <summary>Finishes or undoes a move that an earlier run left unfinished.</summary>
+    async Task FinishMoveAsync()
+    {
+        var mover = new GameMover(paths, settings);
+        if (mover.Pending is null)
+            return;
+        moving = true;
+        Show(InstallPanel, true);
+        Show(PauseButton, false);
+        (InstallTitleText.Text, InstallDetailText.Text) = ("Finishing the move of the game", "");
+        await mover.RecoverAsync(new Progress<double>(value => InstallBar.Value = value));
+        (InstallTitleText.Text, InstallDetailText.Text) = ("The game is in " + settings.InstallDirectory + ".", "");
+        moving = false;
     }
 
     // ---------- launcher self-update

@@ -87,6 +87,45 @@ public class GameMoverTests
     }
 }
 
+public class GameMoverRecoveryTests
+{
+    static void Journal(InstallPaths paths, string from, string to, bool switched)
+    {
+        Directory.CreateDirectory(paths.DataDirectory);
+        File.WriteAllText(Path.Combine(paths.DataDirectory, GameMover.JournalName), JsonSerializer.Serialize(new { from, to, switched }));
+    }
+
+    [Fact]
+    public async Task AnUnfinishedMoveBlocksAnotherAndRecoveryEndsItEitherWay()
+    {
+        using var home = new TempFolder();
+        var paths = InstallPaths.ForTest(home.Path);
+        var settings = new LauncherSettings(paths.DataDirectory);
+        var (from, to) = (home["old"], home["new"]);
+        Game.Install(from, "1.0", Game.Files("first"));
+        settings.SetInstallDirectory(from);
+        Journal(paths, from, home["elsewhere"], false);
+        var mover = new GameMover(paths, settings);
+
+        Assert.Equal("Another move of the game has not finished yet.",
+            (await Assert.ThrowsAsync<LauncherException>(() => mover.MoveAsync(to, new SyncProgress(_ => { })))).Message);
+
+        // A move whose files are gone from both ends cannot finish: the game stays where it was.
+        File.Delete(Path.Combine(from, "data/part0.pak"));
+        Assert.Equal(from, await mover.RecoverAsync(new SyncProgress(_ => { })));
+        Assert.Equal(from, settings.InstallDirectory);
+        Assert.Null(mover.Pending);
+
+        // Once the journal says switched, only the old copy is left to clear.
+        Game.Install(to, "1.0", Game.Files("first"));
+        Journal(paths, from, to, true);
+        Assert.Equal(to, await mover.RecoverAsync(new SyncProgress(_ => { })));
+        Assert.False(Directory.Exists(from));
+        Assert.True(GameInstaller.HasInstall(to));
+        Assert.Null(mover.Pending);
+    }
+}
+
 /// <summary>Reports at once, unlike Progress&lt;T&gt;, which posts to a context the test may already have left.</summary>
 sealed class SyncProgress(Action<double> report) : IProgress<double>
 {

@@ -19,6 +19,21 @@ public class SettingsTests
     }
 
     [Fact]
+    public void AChosenVolumeIsKeptEvenAtTheOldDefaultAndClampedToTheSlider()
+    {
+        using var data = new TempFolder();
+        new LauncherSettings(data.Path).SetSound(true, SoundBank.OldDefaultVolume);
+        Assert.Equal(SoundBank.OldDefaultVolume, new LauncherSettings(data.Path).SoundVolume);
+
+        // A file from before the choice was recorded: the old default was never chosen.
+        File.WriteAllText(data["settings.json"], """{"soundVolume":40}""");
+        Assert.Equal(SoundBank.DefaultVolume, new LauncherSettings(data.Path).SoundVolume);
+
+        new LauncherSettings(data.Path).SetSound(true, 250);
+        Assert.Equal(100, new LauncherSettings(data.Path).SoundVolume);
+    }
+
+    [Fact]
     public void AnUnusableFolderInTheFileIsIgnored()
     {
         using var data = new TempFolder();
