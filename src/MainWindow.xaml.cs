@@ -52,6 +52,7 @@ public partial class MainWindow : Window
         statusTimer.Tick += async (_, _) => await RefreshStatusAsync();
         countdownTimer.Tick += (_, _) => ShowShard();
         UiSound.Watch(SettingsOverlay);
+        UiSound.Watch(PrivateOverlay);
 
         LauncherSound.Configure(settings.SoundEnabled, settings.SoundVolume);
         UiSound.Install();
@@ -464,7 +465,11 @@ public partial class MainWindow : Window
         Show(SettingsOverlay, true);
     }
 
-    void CloseOverlayClicked(object sender, RoutedEventArgs args) => Show(SettingsOverlay, false);
+    void CloseOverlayClicked(object sender, RoutedEventArgs args)
+    {
+        Show(SettingsOverlay, false);
+        Show(PrivateOverlay, false);
+    }
 
     void VolumeChanged(object sender, RoutedPropertyChangedEventArgs<double> args) => SoundChanged(sender, args);
 
@@ -572,6 +577,129 @@ public partial class MainWindow : Window
         await mover.RecoverAsync(new Progress<double>(value => InstallBar.Value = value));
         (InstallTitleText.Text, InstallDetailText.Text) = ("The game is in " + settings.InstallDirectory + ".", "");
         moving = false;
+    }
+
+    // ---------- private servers
+
+    async void PrivateClicked(object sender, RoutedEventArgs args)
+    {
+        PrivateText.Text = "";
+        PrivateList.Children.Clear();
+        Show(CreatePanel, false);
+        Show(PrivateOverlay, true);
+        if (token is null)
+            return;
+        try
+        {
+            var overview = await api.GetPrivateServersAsync(token);
+            if (!overview.Available)
+            {
+                PrivateText.Text = "Private servers are unavailable right now.";
+                return;
+            }
+            // A build the website names no version for cannot be started.
+            BuildBox.Items.Clear();
+            foreach (var (build, name, version) in new[] { (GameInstaller.CurrentBuild, "Live", overview.CurrentVersion), (GameInstaller.StagingBuild, "Staging", overview.StagingVersion) })
+            {
+                if (!string.IsNullOrEmpty(version))
+                    BuildBox.Items.Add(new ComboBoxItem { Content = name + " " + version, Tag = build });
+            }
+            BuildBox.SelectedIndex = 0;
+            Show(CreatePanel, overview.CanCreate && BuildBox.Items.Count > 0);
+            foreach (var server in overview.Servers)
+                PrivateList.Children.Add(ServerRow(server));
+            if (overview.Servers.Count == 0)
+                PrivateText.Text = "No private servers yet.";
+        }
+        catch (SessionExpiredException error)
+        {
+            Show(PrivateOverlay, false);
+            SignedOut(error.Message);
+        }
+        catch (LauncherException error)
+        {
+            PrivateText.Text = error.Message;
+        }
+    }
+
+    FrameworkElement ServerRow(PrivateServerInfo server)
+    {
+        var row = new StackPanel { Tag = server.Id, Margin = new Thickness(0, 0, 0, 14) };
+        row.Children.Add(new TextBlock
+        {
+            Text = (server.Code ?? "No code") + " · " + (server.Map == PrivateMaps.Lands ? "The Lands" : "The Garth") + " · " + server.Build + " " + server.Version + " · " + server.State,
+            FontWeight = FontWeights.SemiBold,
+        });
+        row.Children.Add(new TextBlock
+        {
+            Text = server.Players + " playing · " + (server.Locked ? "locked" : "open") + (server.CreatorName.Length > 0 ? " · made by " + server.CreatorName : ""),
+        });
+        var actions = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
+        if (server.Code is { } code)
+            actions.Children.Add(RowButton("JOIN", () => JoinPrivateAsync(code)));
+        if (server.Mine)
+        {
+            actions.Children.Add(RowButton(server.Locked ? "UNLOCK" : "LOCK", () => ControlAsync(session => api.LockPrivateServerAsync(session, server.Id, !server.Locked))));
+            actions.Children.Add(RowButton("CLOSE SERVER", () => ControlAsync(session => api.ClosePrivateServerAsync(session, server.Id))));
+            foreach (var member in server.Members.Where(member => !member.Kicked))
+                actions.Children.Add(RowButton("KICK " + member.Username, () => ControlAsync(session => api.KickFromPrivateServerAsync(session, server.Id, member.AccountId))));
+        }
+        row.Children.Add(actions);
+        return row;
+    }
+
+    static Button RowButton(string text, Func<Task> action)
+    {
+        var button = new Button { Content = text, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 6, 6) };
+        button.Click += async (_, _) => await action();
+        return button;
+    }
+
+    async void CreateClicked(object sender, RoutedEventArgs args)
+    {
+        if ((BuildBox.SelectedItem as ComboBoxItem)?.Tag is string build && (MapBox.SelectedItem as ComboBoxItem)?.Tag is string map)
+            await ControlAsync(session => api.CreatePrivateServerAsync(session, build, map));
+    }
+
+    /// <summary>Runs a call on a private server and shows the server it returns in place of the old row.</summary>
+    async Task ControlAsync(Func<string, Task<PrivateServerInfo>> call)
+    {
+        if (token is null)
+            return;
+        try
+        {
+            var server = await call(token);
+            var old = PrivateList.Children.OfType<FrameworkElement>().FirstOrDefault(row => Equals(row.Tag, server.Id));
+            var at = old is null ? 0 : PrivateList.Children.IndexOf(old);
+            if (old is not null)
+                PrivateList.Children.Remove(old);
+            PrivateList.Children.Insert(at, ServerRow(server));
+            PrivateText.Text = "";
+        }
+        catch (SessionExpiredException error)
+        {
+            Show(PrivateOverlay, false);
+            SignedOut(error.Message);
+        }
+        catch (LauncherException error)
+        {
+            PrivateText.Text = error.Message;
+            LauncherSound.Play(SoundCue.Error);
+        }
+    }
+
+    async void JoinCodeClicked(object sender, RoutedEventArgs args) => await JoinPrivateAsync(JoinCodeBox.Text);
+
+    /// <summary>The play flow's private join: the window shows the game, any install first, and any refusal.</summary>
+    async Task JoinPrivateAsync(string code)
+    {
+        if (playing || moving || installing is not null)
+        {
+            PrivateText.Text = "Close the game and pause the download, then join.";
+            return;
+        }
+        Show(PrivateOverlay, false);
+        await PlayAsync(session => JoinAsync(session, code));
     }
 
     // ---------- launcher self-update
