@@ -33,6 +33,12 @@ public partial class MainWindow : Window
     GameManifest? release;
     CancellationTokenSource? installing;
     (GameManifest Manifest, bool Repair)? paused;
+    readonly StorePurchaseTracker purchases = new();
+    StoreCatalog? catalog;
+    StoreWallet? wallet;
+    // The quote a CONFIRM buys, and the Gold pack that waits for a birth date.
+    StoreQuote? confirming;
+    StorePack? agePack;
 
     public MainWindow()
     {
@@ -53,6 +59,7 @@ public partial class MainWindow : Window
         countdownTimer.Tick += (_, _) => ShowShard();
         UiSound.Watch(SettingsOverlay);
         UiSound.Watch(PrivateOverlay);
+        UiSound.Watch(StoreOverlay);
 
         LauncherSound.Configure(settings.SoundEnabled, settings.SoundVolume);
         UiSound.Install();
@@ -469,6 +476,7 @@ public partial class MainWindow : Window
     {
         Show(SettingsOverlay, false);
         Show(PrivateOverlay, false);
+        Show(StoreOverlay, false);
     }
 
     void VolumeChanged(object sender, RoutedPropertyChangedEventArgs<double> args) => SoundChanged(sender, args);
@@ -701,6 +709,230 @@ public partial class MainWindow : Window
         Show(PrivateOverlay, false);
         await PlayAsync(session => JoinAsync(session, code));
     }
+
+    // ---------- store
+
+    async void StoreClicked(object sender, RoutedEventArgs args)
+    {
+        StoreText.Text = "";
+        Show(ConfirmPanel, false);
+        Show(AgePanel, false);
+        Show(StoreOverlay, true);
+        await StoreCallAsync(async session =>
+        {
+            catalog = await api.GetStoreCatalogAsync();
+            wallet = await api.GetStoreWalletAsync(session);
+            var sheckles = await api.GetSheckleWalletAsync(session);
+            SheckleText.Text = StoreNames.SheckleAmount(sheckles.Sheckles) + " · " + StoreNames.SheckleAmount(sheckles.WeekLeft) + " left this week"
+                + (sheckles.ResetsAt is { } reset ? " · resets " + reset.ToLocalTime().ToString("g") : "");
+            ShowStore();
+        });
+    }
+
+    /// <summary>Runs a store call; its refusal shows in the overlay and an expired session signs out.</summary>
+    async Task StoreCallAsync(Func<string, Task> call)
+    {
+        if (token is null)
+            return;
+        try
+        {
+            await call(token);
+        }
+        catch (SessionExpiredException error)
+        {
+            Show(StoreOverlay, false);
+            SignedOut(error.Message);
+        }
+        catch (LauncherException error)
+        {
+            StoreText.Text = error.Message;
+            LauncherSound.Play(SoundCue.Error);
+        }
+    }
+
+    void ShowStore()
+    {
+        if (catalog is null || wallet is null)
+            return;
+        GoldText.Text = StoreNames.GoldAmount(wallet.Gold) + (wallet.HeldGold > 0 ? " · " + StoreNames.GoldAmount(wallet.HeldGold) + " held" : "")
+            + (wallet.Locked ? " · Your wallet is locked, so nothing can be bought." : "");
+        WeekText.Text = catalog.ThisWeek is { } week
+            ? StoreCopy.Until(week.EndsAt) + (week.PercentOff > 0 ? " · " + week.PercentOff + "% off this week" : "")
+            : "";
+        StoreList.Children.Clear();
+        var now = DateTimeOffset.UtcNow;
+        Shelf("SPOTLIGHT", StoreShelf.Spotlight(catalog, wallet, now) is { } spotlight ? [spotlight] : []);
+        Shelf("THIS WEEK'S SALE", StoreShelf.Sale(catalog, wallet));
+        Shelf("OFFERS", StoreShelf.Offers(catalog, wallet, now));
+        if (catalog.Packs.Count > 0)
+            StoreList.Children.Add(ShelfTitle(StoreNames.Gold.ToUpperInvariant()));
+        foreach (var pack in catalog.Packs)
+        {
+            var name = StoreNames.GoldAmount(pack.Gold) + (pack.Bonus > 0 ? " + " + StoreNames.GoldAmount(pack.Bonus) + " bonus" : "");
+            StoreList.Children.Add(StoreLine(name + " · " + StoreNames.Dollars(pack.PriceCents), BuyButton(() => BuyPackAsync(pack))));
+        }
+        if (StoreShelf.Gift(catalog, wallet) is { } gift)
+        {
+            StoreList.Children.Add(ShelfTitle("GIFT"));
+            StoreList.Children.Add(StoreLine(gift.Name + " · " + gift.State + (gift.EndsAt is { } end ? " · " + StoreCopy.Until(end) : ""),
+                gift.CanClaim ? RowButton("CLAIM", ClaimAsync) : null));
+        }
+    }
+
+    void Shelf(string title, IReadOnlyList<StoreRow> rows)
+    {
+        if (rows.Count > 0)
+            StoreList.Children.Add(ShelfTitle(title));
+        foreach (var row in rows)
+        {
+            var price = StoreNames.GoldAmount(row.Price) + (row.Was > row.Price ? " (was " + StoreNames.GoldAmount(row.Was.Value) + ")" : "");
+            StoreList.Children.Add(StoreLine(row.Name + " · " + row.Detail + " · " + price,
+                row.Owned ? new TextBlock { Text = "OWNED", VerticalAlignment = VerticalAlignment.Center } : BuyButton(() => QuoteAsync(row))));
+        }
+    }
+
+    static TextBlock ShelfTitle(string title) => new() { Text = title, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 12, 0, 4) };
+
+    // A locked wallet buys nothing.
+    Button BuyButton(Func<Task> buy)
+    {
+        var button = RowButton("BUY", buy);
+        button.IsEnabled = wallet is not { Locked: true };
+        return button;
+    }
+
+    static FrameworkElement StoreLine(string text, FrameworkElement? action)
+    {
+        var line = new DockPanel { Margin = new Thickness(0, 0, 0, 4) };
+        if (action is not null)
+        {
+            DockPanel.SetDock(action, Dock.Right);
+            line.Children.Add(action);
+        }
+        line.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center });
+        return line;
+    }
+
+    Task QuoteAsync(StoreRow row) => StoreCallAsync(async session =>
+    {
+        var quote = await api.QuoteAsync(session, row.OfferId);
+        confirming = quote;
+        ConfirmText.Text = "Buy " + row.Name + " for " + StoreNames.GoldAmount(quote.Price) + "?";
+        Show(ConfirmPanel, true);
+        StoreText.Text = "";
+    });
+
+    void CancelBuyClicked(object sender, RoutedEventArgs args)
+    {
+        confirming = null;
+        Show(ConfirmPanel, false);
+    }
+
+    async void ConfirmClicked(object sender, RoutedEventArgs args)
+    {
+        if (confirming is not { } quote)
+            return;
+        confirming = null;
+        Show(ConfirmPanel, false);
+        await StoreCallAsync(async session =>
+        {
+            try
+            {
+                var purchase = await api.PurchaseAsync(session, purchases.Operation(quote.OfferId, quote.Price), quote.OfferId, quote.Price);
+                purchases.Finish();
+                wallet = purchase.Wallet;
+                ShowStore();
+                StoreText.Text = "Bought " + catalog!.NameOf(purchase.OfferId) + ".";
+                LauncherSound.Play(SoundCue.Purchase);
+            }
+            catch (StoreException error) when (error.Final)
+            {
+                // A refusal is final. Anything else may have gone through, so a retry repeats the operation.
+                purchases.Finish();
+                throw;
+            }
+        });
+    }
+
+    async Task BuyPackAsync(StorePack pack)
+    {
+        if (wallet is not { AgeChecked: true })
+        {
+            agePack = pack;
+            BirthBox.Text = "";
+            Show(AgePanel, true);
+            StoreText.Text = "Gold packs need your birth date first.";
+            return;
+        }
+        await CheckoutAsync(pack);
+    }
+
+    async void AgeClicked(object sender, RoutedEventArgs args)
+    {
+        if (agePack is not { } pack)
+            return;
+        if (StoreCopy.ParseBirthDate(BirthBox.Text, DateOnly.FromDateTime(DateTime.Today)) is not { } birthDate)
+        {
+            StoreText.Text = "Write your birth date like 1990-01-31.";
+            return;
+        }
+        await StoreCallAsync(async session =>
+        {
+            if (!await api.ConfirmAgeAsync(session, birthDate))
+            {
+                StoreText.Text = "Gold packs are not available for this account.";
+                return;
+            }
+            agePack = null;
+            wallet = wallet! with { AgeChecked = true };
+            Show(AgePanel, false);
+            await CheckoutAsync(pack);
+        });
+    }
+
+    /// <summary>Pays for a Gold pack in the browser and follows the order while the store is open.</summary>
+    Task CheckoutAsync(StorePack pack) => StoreCallAsync(async session =>
+    {
+        var checkout = await api.StartCheckoutAsync(session, pack.Id);
+        Open(checkout.Url);
+        var order = await api.GetStoreOrderAsync(session, checkout.OrderId);
+        while (order.Progress is OrderProgress.Waiting or OrderProgress.Review && StoreOverlay.Visibility == Visibility.Visible)
+        {
+            StoreText.Text = order.Progress == OrderProgress.Review ? "Your payment is in review." : "Finish the payment in your browser.";
+            await Task.Delay(TimeSpan.FromSeconds(5));
+            order = await api.GetStoreOrderAsync(session, checkout.OrderId);
+        }
+        if (order.Progress == OrderProgress.Paid)
+        {
+            wallet = await api.GetStoreWalletAsync(session);
+            ShowStore();
+            StoreText.Text = StoreNames.GoldAmount(order.Gold) + " added.";
+            LauncherSound.Play(SoundCue.Purchase);
+        }
+        else if (order.Progress == OrderProgress.Ended)
+            StoreText.Text = "The order ended without a payment.";
+    });
+
+    Task ClaimAsync() => StoreCallAsync(async session =>
+    {
+        var claim = await api.ClaimGiftAsync(session);
+        wallet = claim.Wallet;
+        ShowStore();
+        StoreText.Text = "Claimed " + catalog!.NameOf(claim.ItemId) + ".";
+        LauncherSound.Play(SoundCue.Success);
+    });
+
+    async void RedeemClicked(object sender, RoutedEventArgs args) => await StoreCallAsync(async session =>
+    {
+        var redeemed = await api.RedeemCodeAsync(session, GiftCodeBox.Text);
+        GiftCodeBox.Clear();
+        wallet = redeemed.Wallet;
+        ShowStore();
+        IEnumerable<string> gold = redeemed.Gold > 0 ? [StoreNames.GoldAmount(redeemed.Gold)] : [];
+        var got = string.Join(", ", gold.Concat(redeemed.Items.Select(item => catalog?.NameOf(item) ?? item)));
+        StoreText.Text = "Redeemed " + redeemed.Label + (got.Length > 0 ? ": " + got : "") + ".";
+        LauncherSound.Play(SoundCue.Success);
+    });
 
     // ---------- launcher self-update
 
