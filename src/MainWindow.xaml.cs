@@ -290,6 +290,7 @@ public partial class MainWindow : Window
         playing = true;
         PlayButton.IsEnabled = false;
         PlayText.Text = "";
+        var updated = false;
         try
         {
             var game = await start(token);
@@ -308,7 +309,7 @@ public partial class MainWindow : Window
                 {
                     case GameExitKind.Updated:
                         PlayText.Text = "ZenreLio has an update. It has to be installed before the next game.";
-                        await CheckGameAsync();
+                        updated = true;
                         return;
                     case GameExitKind.Maintenance:
                         await RefreshStatusAsync();
@@ -352,6 +353,9 @@ public partial class MainWindow : Window
             playing = false;
             PlayButton.IsEnabled = true;
         }
+        // Looked for once the game is closed, so an automatic update can start at once.
+        if (updated)
+            await CheckGameAsync();
     }
 
     /// <summary>Joins a private server, installing its build first when the game is another version.</summary>
@@ -595,11 +599,9 @@ public partial class MainWindow : Window
         PrivateList.Children.Clear();
         Show(CreatePanel, false);
         Show(PrivateOverlay, true);
-        if (token is null)
-            return;
-        try
+        await OverlayCallAsync(PrivateOverlay, PrivateText, async session =>
         {
-            var overview = await api.GetPrivateServersAsync(token);
+            var overview = await api.GetPrivateServersAsync(session);
             if (!overview.Available)
             {
                 PrivateText.Text = "Private servers are unavailable right now.";
@@ -607,10 +609,10 @@ public partial class MainWindow : Window
             }
             // A build the website names no version for cannot be started.
             BuildBox.Items.Clear();
-            foreach (var (build, name, version) in new[] { (GameInstaller.CurrentBuild, "Live", overview.CurrentVersion), (GameInstaller.StagingBuild, "Staging", overview.StagingVersion) })
+            foreach (var (build, name, buildVersion) in new[] { (GameInstaller.CurrentBuild, "Live", overview.CurrentVersion), (GameInstaller.StagingBuild, "Staging", overview.StagingVersion) })
             {
-                if (!string.IsNullOrEmpty(version))
-                    BuildBox.Items.Add(new ComboBoxItem { Content = name + " " + version, Tag = build });
+                if (!string.IsNullOrEmpty(buildVersion))
+                    BuildBox.Items.Add(new ComboBoxItem { Content = name + " " + buildVersion, Tag = build });
             }
             BuildBox.SelectedIndex = 0;
             Show(CreatePanel, overview.CanCreate && BuildBox.Items.Count > 0);
@@ -618,15 +620,27 @@ public partial class MainWindow : Window
                 PrivateList.Children.Add(ServerRow(server));
             if (overview.Servers.Count == 0)
                 PrivateText.Text = "No private servers yet.";
+        });
+    }
+
+    /// <summary>Runs a call of an overlay: its refusal shows in the overlay's line, and an expired session signs out.</summary>
+    async Task OverlayCallAsync(UIElement overlay, TextBlock line, Func<string, Task> call)
+    {
+        if (token is null)
+            return;
+        try
+        {
+            await call(token);
         }
         catch (SessionExpiredException error)
         {
-            Show(PrivateOverlay, false);
+            Show(overlay, false);
             SignedOut(error.Message);
         }
         catch (LauncherException error)
         {
-            PrivateText.Text = error.Message;
+            line.Text = error.Message;
+            LauncherSound.Play(SoundCue.Error);
         }
     }
 
@@ -670,31 +684,16 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Runs a call on a private server and shows the server it returns in place of the old row.</summary>
-    async Task ControlAsync(Func<string, Task<PrivateServerInfo>> call)
+    Task ControlAsync(Func<string, Task<PrivateServerInfo>> call) => OverlayCallAsync(PrivateOverlay, PrivateText, async session =>
     {
-        if (token is null)
-            return;
-        try
-        {
-            var server = await call(token);
-            var old = PrivateList.Children.OfType<FrameworkElement>().FirstOrDefault(row => Equals(row.Tag, server.Id));
-            var at = old is null ? 0 : PrivateList.Children.IndexOf(old);
-            if (old is not null)
-                PrivateList.Children.Remove(old);
-            PrivateList.Children.Insert(at, ServerRow(server));
-            PrivateText.Text = "";
-        }
-        catch (SessionExpiredException error)
-        {
-            Show(PrivateOverlay, false);
-            SignedOut(error.Message);
-        }
-        catch (LauncherException error)
-        {
-            PrivateText.Text = error.Message;
-            LauncherSound.Play(SoundCue.Error);
-        }
-    }
+        var server = await call(session);
+        var old = PrivateList.Children.OfType<FrameworkElement>().FirstOrDefault(row => Equals(row.Tag, server.Id));
+        var at = old is null ? 0 : PrivateList.Children.IndexOf(old);
+        if (old is not null)
+            PrivateList.Children.Remove(old);
+        PrivateList.Children.Insert(at, ServerRow(server));
+        PrivateText.Text = "";
+    });
 
     async void JoinCodeClicked(object sender, RoutedEventArgs args) => await JoinPrivateAsync(JoinCodeBox.Text);
 
@@ -729,26 +728,7 @@ public partial class MainWindow : Window
         });
     }
 
-    /// <summary>Runs a store call; its refusal shows in the overlay and an expired session signs out.</summary>
-    async Task StoreCallAsync(Func<string, Task> call)
-    {
-        if (token is null)
-            return;
-        try
-        {
-            await call(token);
-        }
-        catch (SessionExpiredException error)
-        {
-            Show(StoreOverlay, false);
-            SignedOut(error.Message);
-        }
-        catch (LauncherException error)
-        {
-            StoreText.Text = error.Message;
-            LauncherSound.Play(SoundCue.Error);
-        }
-    }
+    Task StoreCallAsync(Func<string, Task> call) => OverlayCallAsync(StoreOverlay, StoreText, call);
 
     void ShowStore()
     {
