@@ -261,7 +261,7 @@ public sealed class GameInstaller : IDisposable
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException && !IsBroken(error, cancel))
             {
-                throw new LauncherException("The game files could not be written. Make room on the drive, then try again.");
+                throw new LauncherException("The game files could not be written. Check the game folder and free space, then try again.");
             }
         }, cancel);
 
