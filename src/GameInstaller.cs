@@ -235,6 +235,16 @@ public sealed class GameInstaller : IDisposable
 
                 // Installing: from here on the game changes, so a pause waits for the end.
                 report.Show(new(InstallStage.Installing, 0, 1, 0));
+                // Dropped files go first: a path that turns from a file into a folder, or back, is free then.
+                var kept = manifest.Files.Select(file => file.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));
+                foreach (var gone in (old?.Files ?? []).Where(file => !kept.Contains(file.Path)))
+                {
+                    var path = PathOf(root, gone);
+                    if (File.Exists(path))
+                        File.Delete(path);
+                    GameMover.RemoveEmptyFolders(root, Path.GetDirectoryName(path));
+                }
                 foreach (var group in wanted.GroupBy(file => file.Sha256))
                 {
                     var staged = Path.Combine(staging, group.Key);
@@ -245,15 +255,6 @@ public sealed class GameInstaller : IDisposable
                     foreach (var target in targets.SkipLast(1))
                         File.Copy(staged, target, true);
                     File.Move(staged, targets[^1], true);
-                }
-                var kept = manifest.Files.Select(file => file.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
-                var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));
-                foreach (var gone in (old?.Files ?? []).Where(file => !kept.Contains(file.Path)))
-                {
-                    var path = PathOf(root, gone);
-                    if (File.Exists(path))
-                        File.Delete(path);
-                    GameMover.RemoveEmptyFolders(root, Path.GetDirectoryName(path));
                 }
                 WriteMarker(folder, manifest);
                 Directory.Delete(staging, true);
