@@ -880,6 +880,9 @@ public partial class MainWindow : Window
         {
             StoreText.Text = order.Progress == OrderProgress.Review ? "Your payment is in review." : "Finish the payment in your browser.";
             await Task.Delay(TimeSpan.FromSeconds(5));
+            // A store closed or a session ended meanwhile stops following the order.
+            if (StoreOverlay.Visibility != Visibility.Visible || token != session)
+                return;
             order = await api.GetStoreOrderAsync(session, checkout.OrderId);
         }
         if (order.Progress == OrderProgress.Paid)
