@@ -108,7 +108,7 @@ public sealed class WebsiteApi : IDisposable
 		{
 			// Entries with a bad link, a foreign host or a bad date are skipped. The skipped ones
 			// still count toward the six taken, so fewer than six items can come back.
-			if (!Uri.TryCreate(ReadString(item, "url", 512), UriKind.Absolute, out var url) || url.Scheme != Uri.UriSchemeHttps || url.Host is not (Host or OldHost) || !DateOnly.TryParseExact(ReadString(item, "date", 10), "yyyy-MM-dd", out var day)) continue;
+			if (!Uri.TryCreate(ReadString(item, "url", 512), UriKind.Absolute, out var url) || url.Scheme != Uri.UriSchemeHttps || url.Host is not (Host or OldHost) || !DateOnly.TryParseExact(ReadString(item, "date", 10), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day)) continue;
 			var path = url.AbsolutePath;
 			// "/zenrelio/" is 10 characters, so slicing from index 9 keeps its trailing
 			// slash as the new leading slash. For example, "/zenrelio/news/x" becomes

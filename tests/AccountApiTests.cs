@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 
 namespace ZenreLio.Launcher.Tests;
@@ -66,9 +67,13 @@ public class AccountApiTests
         Assert.Equal("The website returned an invalid game ticket.", (await Assert.ThrowsAsync<LauncherException>(() => api.GetGameTicketAsync("t-1"))).Message);
     }
 
-    [Fact]
-    public async Task NewsLinksOpenOnTheCurrentSiteAndForeignOnesAreSkipped()
+    [Theory]
+    [InlineData("")]
+    [InlineData("th-TH")]
+    public async Task NewsLinksOpenOnTheCurrentSiteAndForeignOnesAreSkipped(string culture)
     {
+        // The Windows region must not change how the website's dates read.
+        CultureInfo.CurrentCulture = new CultureInfo(culture);
         var news = new
         {
             items = new[]
