@@ -149,15 +149,17 @@ public class GameDownloadTests
     public async Task AnUpdateFetchesOnlyTheChangedChunksAndDropsRemovedFiles()
     {
         using var run = new Run();
-        var old = run.Server.Publish(GameInstaller.CurrentBuild, "1.0", (GameManifest.Executable, Exe), ("data/big.pak", Big), ("data/sound", [9]));
+        var old = run.Server.Publish(GameInstaller.CurrentBuild, "1.0", (GameManifest.Executable, Exe), ("data/big.pak", Big), ("data/old.pak", [9]), ("data/sound", [9]));
         await run.InstallAsync(old);
         var sentBefore = run.Server.Sent;
 
         var big2 = Changed(Big, 600_000, 100);
-        var update = run.Server.Publish(GameInstaller.CurrentBuild, "1.1", (GameManifest.Executable, Exe), ("data/big.pak", big2), ("data/sound/bank1", [7, 7]));
+        var update = run.Server.Publish(GameInstaller.CurrentBuild, "1.1", (GameManifest.Executable, Exe), ("data/big.pak", big2), ("data/new.pak", [7, 7]), ("data/sound/bank1", [7, 7]));
         await run.InstallAsync(update);
 
         Assert.Equal(big2, File.ReadAllBytes(Path.Combine(run.Game, "data/big.pak")));
+        Assert.False(File.Exists(Path.Combine(run.Game, "data/old.pak")));
+        Assert.Equal([7, 7], File.ReadAllBytes(Path.Combine(run.Game, "data/new.pak")));
         // The dropped file "data/sound" makes way for the folder of the same name.
         Assert.Equal([7, 7], File.ReadAllBytes(Path.Combine(run.Game, "data/sound/bank1")));
         Assert.Equal("1.1", GameInstaller.Installed(run.Game)!.Version);
