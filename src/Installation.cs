@@ -428,8 +428,8 @@ public static class Installation
         {
             // A directory link is deleted as a link, not recursed into, so files outside the data
             // folder are never removed.
-            if (Directory.Exists(path) && !File.GetAttributes(path).HasFlag(FileAttributes.ReparsePoint))
-                Directory.Delete(path, true);
+            if (Directory.Exists(path))
+                Directory.Delete(path, !File.GetAttributes(path).HasFlag(FileAttributes.ReparsePoint));
             else File.Delete(path);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }

@@ -46,8 +46,8 @@ public static class UiSound
         // The current state is captured first, so only real changes play and the initial state
         // makes no sound.
         var shown = overlay.Visibility == Visibility.Visible;
-        DependencyPropertyDescriptor.FromProperty(UIElement.VisibilityProperty, typeof(UIElement))
-            .AddValueChanged(overlay, (_, _) =>
+        var visibility = DependencyPropertyDescriptor.FromProperty(UIElement.VisibilityProperty, typeof(UIElement));
+        EventHandler changed = (_, _) =>
             {
                 var current = overlay.Visibility == Visibility.Visible;
                 if (current == shown) return;
@@ -55,7 +55,10 @@ public static class UiSound
                 // Mute is read when the change happens, and since it inherits, a muted ancestor
                 // silences the overlay.
                 if (!GetMute(overlay)) LauncherSound.Play(current ? open : close);
-            });
+            };
+        visibility.AddValueChanged(overlay, changed);
+        // The descriptor holds the overlay until the handler is removed, so its window's close lets both go.
+        if (Window.GetWindow(overlay) is Window window) window.Closed += (_, _) => visibility.RemoveValueChanged(overlay, changed);
     }
 
     /// <summary>Plays a button's own cue, or Back for closing and dismissing buttons and Click otherwise.</summary>
