@@ -31,7 +31,7 @@ public partial class App : Application
             case StartMode.Uninstall:
                 // With --quiet the uninstall runs without a window and its result becomes the exit
                 // code.
-                if (args.Args.Contains("--quiet", StringComparer.OrdinalIgnoreCase))
+                if (args.Args.Contains(Installation.QuietArgument, StringComparer.OrdinalIgnoreCase))
                 {
                     Environment.Exit(SetupWindow.UninstallQuietly(paths, current));
                     return;
@@ -54,7 +54,7 @@ public partial class App : Application
         {
             _ = Installation.AfterStartAsync(
                 paths, runningVersion, new LauncherSettings(paths.DataDirectory).InstallDirectory,
-                Installation.ArgumentValue(args.Args, "--moved-from"));
+                Installation.ArgumentValue(args.Args, Installation.MovedFromArgument));
         }
 
         new MainWindow().Show();

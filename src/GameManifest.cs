@@ -98,8 +98,8 @@ public sealed partial class GameManifest
 
         string[] parts = path.Split('/');
         // These top-level names are the launcher's own, so a release cannot write over them.
-        if (parts[0].Equals("zenrelio-install.json", StringComparison.OrdinalIgnoreCase) ||
-            parts[0].Equals(".zenrelio-update", StringComparison.OrdinalIgnoreCase))
+        if (parts[0].Equals(GameInstaller.MarkerName, StringComparison.OrdinalIgnoreCase) ||
+            parts[0].Equals(GameInstaller.StagingName, StringComparison.OrdinalIgnoreCase))
             return false;
 
         foreach (string part in parts)

@@ -197,7 +197,7 @@ public sealed partial class GameMover(InstallPaths paths, LauncherSettings setti
                 // Only empty folders below the target folder are removed.
                 RemoveEmptyFolders(move.To, Path.GetDirectoryName(target));
             }
-            DeleteQuietly(Path.Combine(move.To, "zenrelio-install.json"));
+            DeleteQuietly(Path.Combine(move.To, GameInstaller.MarkerName));
             // The target folder is removed only when empty, so files that were there before stay.
             if (Directory.Exists(move.To) && !Directory.EnumerateFileSystemEntries(move.To).Any())
                 Directory.Delete(move.To);

@@ -14,7 +14,7 @@ public static partial class GameStarter
         => !string.IsNullOrWhiteSpace(path)
             && Path.IsPathFullyQualified(path)
             && !path.StartsWith(@"\\", StringComparison.Ordinal)
-            && string.Equals(Path.GetFileName(path), "ZenreLio.exe", StringComparison.OrdinalIgnoreCase)
+            && string.Equals(Path.GetFileName(path), GameManifest.Executable, StringComparison.OrdinalIgnoreCase)
             && File.Exists(path);
     public static ProcessStartInfo CreateStartInfo(string path, string ticket, GameEndpoint? endpoint = null, string audience = Audience, string? map = null)
     {

@@ -36,7 +36,7 @@ public static class Installation
 
     /// <summary>A copy under the old launcher file name, or one with a retired copy beside it.</summary>
     public static bool IsOldLauncher(string self) =>
-        string.Equals(Path.GetFileName(self), "ZenreLioLauncher.exe", StringComparison.OrdinalIgnoreCase) ||
+        string.Equals(Path.GetFileName(self), InstallPaths.OldExecutableName, StringComparison.OrdinalIgnoreCase) ||
         File.Exists(self + ".old");
 
     /// <summary>The value following <paramref name="name"/>, or null.</summary>
@@ -72,12 +72,12 @@ public static class Installation
         if (desktop)
         {
             Directory.CreateDirectory(paths.Desktop);
-            Shortcut.Save(Path.Combine(paths.Desktop, "ZenreLio.lnk"), paths.Executable, paths.Root, ShortcutDescription);
+            Shortcut.Save(Path.Combine(paths.Desktop, InstallPaths.ShortcutName), paths.Executable, paths.Root, ShortcutDescription);
         }
         if (startMenu)
         {
             Directory.CreateDirectory(paths.StartMenu);
-            Shortcut.Save(Path.Combine(paths.StartMenu, "ZenreLio.lnk"), paths.Executable, paths.Root, ShortcutDescription);
+            Shortcut.Save(Path.Combine(paths.StartMenu, InstallPaths.ShortcutName), paths.Executable, paths.Root, ShortcutDescription);
         }
         Register(paths, version, gameDirectory);
         RepointShortcuts(paths, [source, paths.OldExecutable]);
@@ -133,12 +133,12 @@ public static class Installation
         // of launcher and game.
         var size = FileSize(paths.Executable) + GameInstaller.InstalledBytes(gameDirectory);
         using var key = Registry.CurrentUser.CreateSubKey(paths.UninstallKey, true);
-        key.SetValue("DisplayName", "ZenreLio");
+        key.SetValue("DisplayName", InstallPaths.DisplayName);
         key.SetValue("DisplayIcon", paths.Executable + ",0");
         key.SetValue("DisplayVersion", version.ToString(3));
         key.SetValue("Publisher", Publisher);
         key.SetValue("InstallLocation", paths.Root);
-        key.SetValue("UninstallString", "\"" + paths.Executable + "\" --uninstall");
+        key.SetValue("UninstallString", "\"" + paths.Executable + "\" " + UninstallArgument);
         key.SetValue("QuietUninstallString", $"\"{paths.Executable}\" {UninstallArgument} {QuietArgument}");
         key.SetValue("URLInfoAbout", Website);
         key.SetValue("HelpLink", Website);
@@ -233,7 +233,7 @@ public static class Installation
                 // Only shortcuts whose target exactly matches a predecessor's full path are
                 // touched.
                 if (target == null || !others.Any(path => SamePath(path, target))) continue;
-                var desktop = Path.Combine(folder, "ZenreLio.lnk");
+                var desktop = Path.Combine(folder, InstallPaths.ShortcutName);
                 // Taskbar pins are always retargeted, never deleted. In other folders, a shortcut
                 // is deleted as a duplicate when that folder already holds the main shortcut.
                 var duplicate = !pins && File.Exists(desktop) && !SamePath(shortcut, desktop);
@@ -270,8 +270,8 @@ public static class Installation
         var self = Environment.ProcessId;
         // Both the game and the old launcher name are checked, since either may hold the files
         // being removed.
-        foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension("ZenreLio.exe"))
-                     .Concat(Process.GetProcessesByName(Path.GetFileNameWithoutExtension("ZenreLioLauncher.exe"))))
+        foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(InstallPaths.ExecutableName))
+                     .Concat(Process.GetProcessesByName(Path.GetFileNameWithoutExtension(InstallPaths.OldExecutableName))))
         using (process)
         {
             try

@@ -23,7 +23,7 @@ public sealed class LauncherSettings
     public bool AutoUpdate { get; private set; } = true;
     public bool SoundEnabled { get; private set; } = true;
     // A deliberately low default volume.
-    public int SoundVolume { get; private set; } = 14;
+    public int SoundVolume { get; private set; } = SoundBank.DefaultVolume;
 
     /// <summary>The data directory of the program being run, so tests can substitute a temporary folder.</summary>
     public LauncherSettings(string? directory = null)
@@ -137,9 +137,9 @@ public sealed class LauncherSettings
             // Settings written before this flag existed used the previous final default, so they still get
             // the quieter background music without overriding a value this copy explicitly saved.
             SoundVolumeChosen = root.TryGetProperty("soundVolumeChosen", out var chosen) ? chosen.ValueKind == JsonValueKind.True
-                : savedVolume && chosenVolume != 40;
-            // An unchosen volume is always reset to 14, even when the file stores a number.
-            SoundVolume = savedVolume && SoundVolumeChosen ? Math.Clamp(chosenVolume, 0, 100) : 14;
+                : savedVolume && chosenVolume != SoundBank.OldDefaultVolume;
+            // An unchosen volume is always reset to the default, even when the file stores a number.
+            SoundVolume = savedVolume && SoundVolumeChosen ? Math.Clamp(chosenVolume, 0, 100) : SoundBank.DefaultVolume;
             encryptedToken = root.TryGetProperty("encryptedToken", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString() : null;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
@@ -148,7 +148,7 @@ public sealed class LauncherSettings
             InstallDirectory = GameInstaller.DefaultDirectory;
             AutoUpdate = true;
             SoundEnabled = true;
-            SoundVolume = 14;
+            SoundVolume = SoundBank.DefaultVolume;
             SoundVolumeChosen = false;
             encryptedToken = null;
         }

@@ -74,7 +74,7 @@ public static class LauncherSound
     {
         using var stream = typeof(LauncherSound).Assembly.GetManifestResourceStream("Sounds/" + name + ".wav");
         // A missing resource or one above 4 MiB gives no clip instead of a large read.
-        if (stream is null || stream.Length > 4_194_304)
+        if (stream is null || stream.Length > WavClip.MaxBytes)
             return null;
         // The cast is safe because of the 4 MiB cap above.
         var buffer = new byte[(int)stream.Length];

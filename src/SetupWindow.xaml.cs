@@ -367,7 +367,7 @@ public partial class SetupWindow : Window
             if (movedFrom is not null)
             {
                 // The new instance removes the old copy once this one is gone.
-                start.ArgumentList.Add("--moved-from");
+                start.ArgumentList.Add(Installation.MovedFromArgument);
                 start.ArgumentList.Add(movedFrom);
             }
             using var process = Process.Start(start);

@@ -136,7 +136,7 @@ public sealed class WaveOutput(SoundMixer mixer)
             {
                 Tag = 1,
                 Channels = 1,
-                SamplesPerSecond = 44100,
+                SamplesPerSecond = SoundMixer.SampleRate,
                 BytesPerSecond = 88200,
                 BlockAlign = 2,
                 BitsPerSample = 16,

@@ -82,7 +82,7 @@ public sealed class WebsiteApi : IDisposable
 		var ticket = ReadString(root, "ticket", 4096);
 		// A ticket is accepted only for the main audience and with a lifetime of 1 to 60 seconds.
 		// Anything else is rejected even when the status was 200.
-		if (ReadString(root, "audience", 128) != "zenrelio-main" || root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("expiresIn", out var seconds) || !seconds.TryGetInt32(out var lifetime) || lifetime is < 1 or > 60) throw new LauncherException("The website returned an invalid game ticket.");
+		if (ReadString(root, "audience", 128) != GameStarter.Audience || root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("expiresIn", out var seconds) || !seconds.TryGetInt32(out var lifetime) || lifetime is < 1 or > 60) throw new LauncherException("The website returned an invalid game ticket.");
 		return ticket;
 	}
 
@@ -220,10 +220,10 @@ public sealed class WebsiteApi : IDisposable
 		return new(Flag(root, "canCreate"), Flag(root, "available"), BuildVersion(builds, "current"), BuildVersion(builds, "staging"), servers);
 	}
 
-	public async Task<PrivateServerInfo> CreatePrivateServerAsync(string token, string build, string map = "proving")
+	public async Task<PrivateServerInfo> CreatePrivateServerAsync(string token, string build, string map = PrivateMaps.Proving)
 	{
-		if (build is not ("current" or "staging")) throw new LauncherException("Choose the live or staging build.");
-		if (map is not ("proving" or "lands")) throw new LauncherException("Choose the Garth or the Lands.");
+		if (build is not (GameInstaller.CurrentBuild or GameInstaller.StagingBuild)) throw new LauncherException("Choose the live or staging build.");
+		if (map is not (PrivateMaps.Proving or PrivateMaps.Lands)) throw new LauncherException("Choose the Garth or the Lands.");
 		using var request = NewRequest(HttpMethod.Post, "/api/v1/private/servers", token);
 		request.Content = JsonContent.Create(new { build, map });
 		using var document = await PrivateSendAsync(request);
