@@ -158,7 +158,7 @@ public sealed partial record GameServerStatus(int PlayersOnline, IReadOnlyList<S
             : 0;
         // Matching is case-insensitive, and any unknown or missing state counts as offline so the
         // shard is never chosen by Emptiest.
-        var state = ReadText(item, "state", MaxRegions)?.ToLowerInvariant() switch
+        var state = ReadText(item, "state", 16)?.ToLowerInvariant() switch
         {
             "online" => RegionState.Online,
             "updating" => RegionState.Updating,

@@ -200,9 +200,8 @@ public sealed class SoundBank
         var attack = Math.Min(count, (int)(0.004f * rate));
         for (var i = 0; i < attack; i++) output[i] *= i / (float)attack;
 
-        // The release reuses PitchVariation as a length in seconds, 0.03 s or 1323 samples at
-        // 44100 Hz, and is capped at a third of the clip.
-        var release = Math.Min(count / 3, (int)(PitchVariation * rate));
+        // A 30 ms release, 1323 samples at 44100 Hz, capped at a third of the clip.
+        var release = Math.Min(count / 3, (int)(0.03f * rate));
         for (var i = 0; i < release; i++)
             output[count - 1 - i] *= 0.5f - 0.5f * MathF.Cos(MathF.PI * i / release);
 
