@@ -199,13 +199,13 @@ public static class Installation
         // The folder a move leaves behind is removed only once both programs really are gone and only while it is empty.
         try
         {
-            var import = Path.GetDirectoryName(movedFrom);
+            var oldFolder = Path.GetDirectoryName(movedFrom);
             // Only an empty folder whose name starts with ZenreLioLauncher is removed, and
             // only after every delete has succeeded.
-            if (finished && import != null && Path.GetFileName(import)
+            if (finished && oldFolder != null && Path.GetFileName(oldFolder)
                 .StartsWith("ZenreLioLauncher", StringComparison.OrdinalIgnoreCase)
-                && Directory.Exists(import) && !Directory.EnumerateFileSystemEntries(import).Any())
-                Directory.Delete(import);
+                && Directory.Exists(oldFolder) && !Directory.EnumerateFileSystemEntries(oldFolder).Any())
+                Directory.Delete(oldFolder);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         return finished;
@@ -233,10 +233,10 @@ public static class Installation
                 // Only shortcuts whose target exactly matches a predecessor's full path are
                 // touched.
                 if (target == null || !others.Any(path => SamePath(path, target))) continue;
-                var desktop = Path.Combine(folder, InstallPaths.ShortcutName);
+                var mainShortcut = Path.Combine(folder, InstallPaths.ShortcutName);
                 // Taskbar pins are always retargeted, never deleted. In other folders, a shortcut
                 // is deleted as a duplicate when that folder already holds the main shortcut.
-                var duplicate = !pins && File.Exists(desktop) && !SamePath(shortcut, desktop);
+                var duplicate = !pins && File.Exists(mainShortcut) && !SamePath(shortcut, mainShortcut);
                 try
                 {
                     if (duplicate) File.Delete(shortcut);

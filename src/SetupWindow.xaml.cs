@@ -303,14 +303,13 @@ public partial class SetupWindow : Window
     void AskUninstall()
     {
         // The game can live in its own folder now. Size what is there, whichever it is.
-        var gameGb = Installation.GameBytes(settings.InstallDirectory);
+        var gameBytes = Installation.GameBytes(settings.InstallDirectory);
         // Counted twice only when the chosen folder and the default game folder differ.
         if (!Installation.SamePath(settings.InstallDirectory, paths.GameDirectory))
-            gameGb += Installation.GameBytes(paths.GameDirectory);
+            gameBytes += Installation.GameBytes(paths.GameDirectory);
         HeadingText.Text = "Uninstall ZenreLio";
-        // Despite the name, gameGb holds bytes; Format.Bytes turns them into text.
-        DetailText.Text = gameGb > 0
-            ? "This removes ZenreLio and the downloaded game (" + Format.Bytes(gameGb) + ") from this PC."
+        DetailText.Text = gameBytes > 0
+            ? "This removes ZenreLio and the downloaded game (" + Format.Bytes(gameBytes) + ") from this PC."
             : "This removes ZenreLio from this PC.";
         Show(Options, true);
         Show(DesktopBox, false);
