@@ -44,7 +44,7 @@ public sealed class ChunkIndex
         // and count is capped at 1025.
         if (!IsAverage(average) || minimum != average / 4 || maximum != average * 4
             || size != file.Size || sha256 != file.Sha256
-            || count < 0 || count > size / minimum + 1 || data.Length != (long)HeaderSize + count * (long)EntrySize)
+            || count < 0 || count > size / minimum + 1 || data.Length != HeaderSize + count * (long)EntrySize)
             throw Invalid();
 
         var chunks = new List<Chunk>(count);
@@ -53,8 +53,8 @@ public sealed class ChunkIndex
         {
             var entry = data.Slice(HeaderSize + index * EntrySize, EntrySize);
             var length = BinaryPrimitives.ReadInt32LittleEndian(entry);
-            // Chunks must be positive, no longer than maximum and inside the file; line 195 then
-            // checks that together they cover it exactly.
+            // Chunks must be positive, no longer than maximum and inside the file; the check after
+            // the loop makes sure that together they cover it exactly.
             if (length <= 0 || length > maximum || offset + length > size) throw Invalid();
             chunks.Add(new Chunk(offset, length, BinaryPrimitives.ReadUInt128LittleEndian(entry[4..])));
             offset += length;

@@ -24,7 +24,7 @@ public static class StoreCopy
     private static string Clean(string detail)
     {
         var text = (detail ?? "").Trim();
-        if (text.Length == 0 || text.Length > 160 || System.Linq.Enumerable.Any(text, char.IsControl)) return null;
+        if (text.Length == 0 || text.Length > 160 || text.Any(char.IsControl)) return null;
         text = char.ToUpperInvariant(text[0]) + text[1..];
         return char.IsLetterOrDigit(text[^1]) ? text + "." : text;
     }
